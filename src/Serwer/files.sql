@@ -1,0 +1,1 @@
+CREATE TABLE IF NOT EXISTS files (name TEXT, path TEXT, data BLOB);
