@@ -222,6 +222,17 @@ namespace TestServer
                 string name = xmldoc.SelectSingleNode("action/name").InnerText;
                 string d = xmldoc.SelectSingleNode("action/data").InnerText;
 
+                OleDbCommand myAccessCommand = myAccessConn.CreateCommand();
+                myAccessCommand.CommandText = "SELECT count(*) FROM files WHERE name=? and path=?";
+                myAccessCommand.Parameters.AddWithValue("@name", name);
+                myAccessCommand.Parameters.AddWithValue("@path", path);
+
+                if((int)myAccessCommand.ExecuteScalar() != 0)
+                {
+                    myAccessConn.Close();
+                    return "false";
+                }
+
                 String insertQuery = "INSERT INTO files (name, path, data) VALUES(@name, @path, @data)";
                 OleDbCommand cmd = new OleDbCommand(insertQuery, myAccessConn);
 
@@ -249,6 +260,17 @@ namespace TestServer
                 string newname = xmldoc.SelectSingleNode("action/newname").InnerText;
 
                 OleDbCommand myAccessCommand = myAccessConn.CreateCommand();
+                myAccessCommand.CommandText = "SELECT count(*) FROM files WHERE name=? and path=?";
+                myAccessCommand.Parameters.AddWithValue("@newname", newname);
+                myAccessCommand.Parameters.AddWithValue("@path", path);
+
+                if((int)myAccessCommand.ExecuteScalar() != 0)
+                {
+                    myAccessConn.Close();
+                    return "false";
+                }
+
+                myAccessCommand = myAccessConn.CreateCommand();
                 myAccessCommand.CommandText = "UPDATE files SET name=? WHERE path=? AND name=?;";
                 myAccessCommand.Parameters.AddWithValue("@newname", newname);
                 myAccessCommand.Parameters.AddWithValue("@path", path);
@@ -277,14 +299,25 @@ namespace TestServer
             {
                 try
                 {
-                    recv = client.Receive(data);
-                    client.Send(System.Text.Encoding.UTF8.GetBytes(XmlParse(Encoding.UTF8.GetString(data, 0, recv))));
+                    // A message may come in several pieces: read until it ends with </action>.
+                    MemoryStream message = new MemoryStream();
+                    String end;
+                    do
+                    {
+                        recv = client.Receive(data);
+                        message.Write(data, 0, recv);
+                        end = Encoding.UTF8.GetString(message.GetBuffer(), (int)Math.Max(0, message.Length - 64), (int)Math.Min(64, message.Length));
+                    }
+                    while(recv > 0 && !end.TrimEnd().EndsWith("</action>"));
+                    String xml = Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
+                    client.Send(System.Text.Encoding.UTF8.GetBytes(XmlParse(xml)));
 
-                    Console.WriteLine(Encoding.UTF8.GetString(data, 0, recv));
+                    Console.WriteLine(xml);
                 }
                 catch
                 {
                     Console.WriteLine("Disconnected from {0}", clientIP.Address);
+                    client.Close();
                     break;
                 }
                 

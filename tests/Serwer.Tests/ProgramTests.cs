@@ -71,6 +71,7 @@ namespace Serwer.Tests
             byte[] data = { 0, 255, 128, 10 };
 
             Assert.Equal("ok", Upload("/", "a.bin", data));
+            Assert.Equal("false", Upload("/", "a.bin", new byte[] { 1 }));
             Assert.Equal(Declaration + "<file><data>" + Convert.ToBase64String(data) + "</data></file>", Send("download", "/", "a.bin"));
         }
 
@@ -78,9 +79,11 @@ namespace Serwer.Tests
         public void RenameChangesTheName()
         {
             Upload("/", "a.txt", new byte[] { 1 });
+            Upload("/", "c.txt", new byte[] { 2 });
 
+            Assert.Equal("false", Send("rename", "/", "a.txt", "<newname>c.txt</newname>"));
             Assert.Equal("ok", Send("rename", "/", "a.txt", "<newname>b.txt</newname>"));
-            Assert.Equal(Declaration + "<files><file>b.txt</file></files>", Send("showDir", "/"));
+            Assert.Equal(Declaration + "<files><file>b.txt</file><file>c.txt</file></files>", Send("showDir", "/"));
         }
 
         [Fact]
@@ -105,25 +108,46 @@ namespace Serwer.Tests
             Assert.Equal(Declaration + "<files><file>/docs.txt</file></files>", Send("task", ""));
         }
 
+        private static TcpClient Connect(TcpListener listener, out Thread thread)
+        {
+            TcpClient client = new TcpClient();
+            client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            client.Client.ReceiveTimeout = 5000;
+            Socket server = listener.AcceptSocket();
+            thread = new Thread(() => Program.ClientThread(server));
+            thread.Start();
+            return client;
+        }
+
         [Fact]
         public void ClientThreadAnswersEachMessageOverTcp()
         {
             Upload("/", "a.txt", new byte[] { 1 });
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            using(TcpClient client = new TcpClient())
+            byte[] reply = new byte[4096];
+            Thread thread;
+            using(TcpClient client = Connect(listener, out thread))
             {
-                client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-                Socket server = listener.AcceptSocket();
-                Thread thread = new Thread(() => Program.ClientThread(server));
-                thread.Start();
-
-                byte[] reply = new byte[4096];
                 client.Client.Send(Encoding.UTF8.GetBytes("<action><command>showDir</command><path>/</path></action>"));
                 int length = client.Client.Receive(reply);
-
                 Assert.Equal(Declaration + "<files><file>a.txt</file></files>", Encoding.UTF8.GetString(reply, 0, length));
+
+                // a message in two pieces is answered once, whole
+                client.Client.Send(Encoding.UTF8.GetBytes("<action><command>showDir</command>"));
+                Thread.Sleep(200);
+                client.Client.Send(Encoding.UTF8.GetBytes("<path>/</path></action>"));
+                length = client.Client.Receive(reply);
+                Assert.Equal(Declaration + "<files><file>a.txt</file></files>", Encoding.UTF8.GetString(reply, 0, length));
+
                 client.Close();
+                Assert.True(thread.Join(5000));
+            }
+            using(TcpClient client = Connect(listener, out thread))
+            {
+                // a request that fails closes the connection
+                client.Client.Send(Encoding.UTF8.GetBytes("<action><command>download</command><path>/</path><name>b.txt</name></action>"));
+                Assert.Equal(0, client.Client.Receive(reply));
                 Assert.True(thread.Join(5000));
             }
             listener.Stop();
