@@ -34,8 +34,8 @@ namespace TestServer
             while(true)
             {
                 var client = serverSock.Accept();
-                Thread t = new Thread(()=>ClientThread(client))
-                ;t.Start();
+                Thread t = new Thread(()=>ClientThread(client));
+                t.Start();
             }
             
         }
