@@ -23,7 +23,7 @@ namespace TestServer
     {
         static void Main(string[] args)
         {
-            IPEndPoint ep = new IPEndPoint(System.Net.IPAddress.Any, 9050);
+            IPEndPoint ep = new IPEndPoint(IPAddress.Any, 9050);
             Socket serverSock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
             serverSock.Bind(ep);
@@ -287,7 +287,7 @@ namespace TestServer
             return response;
         }
 
-        public static void ClientThread(System.Net.Sockets.Socket client)
+        public static void ClientThread(Socket client)
         {
             byte[] data = new byte[1024*1024];
 
@@ -310,7 +310,7 @@ namespace TestServer
                     }
                     while(recv > 0 && !end.TrimEnd().EndsWith("</action>"));
                     String xml = Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
-                    client.Send(System.Text.Encoding.UTF8.GetBytes(XmlParse(xml)));
+                    client.Send(Encoding.UTF8.GetBytes(XmlParse(xml)));
 
                     Console.WriteLine(xml);
                 }
