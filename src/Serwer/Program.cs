@@ -220,7 +220,7 @@ namespace TestServer
                 myAccessConn.Open();
 
                 string name = xmldoc.SelectSingleNode("action/name").InnerText;
-                string d = xmldoc.SelectSingleNode("action/data").InnerText;
+                string data = xmldoc.SelectSingleNode("action/data").InnerText;
 
                 OleDbCommand myAccessCommand = myAccessConn.CreateCommand();
                 myAccessCommand.CommandText = "SELECT count(*) FROM files WHERE name=? and path=?";
@@ -236,7 +236,7 @@ namespace TestServer
                 String insertQuery = "INSERT INTO files (name, path, data) VALUES(@name, @path, @data)";
                 OleDbCommand cmd = new OleDbCommand(insertQuery, myAccessConn);
 
-                Byte[] file = Convert.FromBase64String(d);
+                Byte[] file = Convert.FromBase64String(data);
                 cmd.Parameters.Add("@name", OleDbType.Char).Value = name;
                 cmd.Parameters.Add("@path", OleDbType.Char).Value = path;
                 cmd.Parameters.Add("@data", OleDbType.VarBinary, file.Length);
